@@ -1,0 +1,9 @@
+namespace RemarkableSync.Models;
+
+public enum LogLevel
+{
+    Info,
+    Change,
+    Warn,
+    Error,
+}
