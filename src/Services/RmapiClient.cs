@@ -415,7 +415,7 @@ public sealed class RmapiClient
     /// <summary>
     /// Extensions accepted as remote source files.
     /// </summary>
-    private static readonly HashSet<string> _allowedExts = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> _allowedExts = new(StringComparer.OrdinalIgnoreCase)
     {
         "pdf", "epub",
     };
