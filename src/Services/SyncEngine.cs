@@ -66,6 +66,7 @@ public sealed class SyncEngine
             await _rmapi.MkdirPAsync(config.RemoteRoot);
             var remotes = (await _rmapi.WalkAsync(config.RemoteRoot))
                 .Select(p => new RemoteFile(p, config.RemoteRoot))
+                .DistinctBy(r => r.Key)
                 .ToDictionary(r => r.Key);
             actions = await PlanAsync(config, locals, remotes, stats, summary);
         }
