@@ -66,7 +66,7 @@ public sealed class RmapiClientTests : IDisposable
     {
         await Rmapi.PairAsync("abcdefgh");
         await Rmapi.MkdirPAsync("/Books/Novels");
-        await Rmapi.PutAsync(_support.WriteFile("up/My Notes.pdf", "pdf bytes"), "/Books/Novels");
+        await Rmapi.PutAsync(Support.Write(Path.Combine(_support.Dir, "up/My Notes.pdf"), "pdf bytes"), "/Books/Novels");
 
         Assert.Equal(["/Books/Novels/My Notes"], await Rmapi.WalkAsync("/Books"));
         var stat = await Rmapi.StatAsync("/Books/Novels/My Notes");
@@ -90,7 +90,7 @@ public sealed class RmapiClientTests : IDisposable
         await Rmapi.PairAsync("abcdefgh");
         await Rmapi.MkdirPAsync("/b/c");
         await Rmapi.MkdirPAsync("/A");
-        await Rmapi.PutAsync(_support.WriteFile("up/doc.epub", "epub bytes"), "/A");
+        await Rmapi.PutAsync(Support.Write(Path.Combine(_support.Dir, "up/doc.epub"), "epub bytes"), "/A");
 
         Assert.Equal(["/", "/A", "/b", "/b/c"], await Rmapi.ListFolderTreeAsync());
     }

@@ -20,9 +20,8 @@ public sealed class Support : IDisposable
     public string Cloud => Path.Combine(Dir, "cloud");
     public RmapiClient Rmapi { get; }
 
-    public string WriteFile(string relPath, string content)
+    public static string Write(string path, string content)
     {
-        var path = Path.Combine(Dir, relPath);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, content);
         return path;

@@ -34,19 +34,13 @@ public sealed class SyncEngineTests : IAsyncLifetime
 
     private Task<SyncSummary> SyncAsync(bool propagateDeletions = false) => _engine.SyncOnceAsync(Config(propagateDeletions));
 
-    private static void Write(string path, string content)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, content);
-    }
-
     [Fact]
     public async Task FirstSync_UploadsAndDownloads_ThenNothingChanges()
     {
-        Write(Pc("a.pdf"), "pdf a");
-        Write(Pc("sub/b.epub"), "epub b");
-        Write(Pc("notes.txt"), "not a document");
-        Write(Tablet("t.pdf"), "tablet t");
+        Support.Write(Pc("a.pdf"), "pdf a");
+        Support.Write(Pc("sub/b.epub"), "epub b");
+        Support.Write(Pc("notes.txt"), "not a document");
+        Support.Write(Tablet("t.pdf"), "tablet t");
 
         var first = await SyncAsync();
         Assert.Equal("2 uploaded, 1 downloaded", first.ToString());
@@ -62,12 +56,12 @@ public sealed class SyncEngineTests : IAsyncLifetime
     [Fact]
     public async Task Edits_ReachTheOtherSide()
     {
-        Write(Pc("a.pdf"), "pdf a");
-        Write(Tablet("t.pdf"), "tablet t");
+        Support.Write(Pc("a.pdf"), "pdf a");
+        Support.Write(Tablet("t.pdf"), "tablet t");
         await SyncAsync();
 
-        Write(Pc("a.pdf"), "pdf a, edited on the PC");
-        Write(Tablet("t.pdf"), "tablet t, edited on the tablet");
+        Support.Write(Pc("a.pdf"), "pdf a, edited on the PC");
+        Support.Write(Tablet("t.pdf"), "tablet t, edited on the tablet");
         Assert.Equal("1 uploaded, 1 downloaded", (await SyncAsync()).ToString());
         Assert.Equal("pdf a, edited on the PC", File.ReadAllText(Tablet("a.pdf")));
         Assert.Equal("tablet t, edited on the tablet", File.ReadAllText(Pc("t.pdf")));
@@ -76,15 +70,15 @@ public sealed class SyncEngineTests : IAsyncLifetime
     [Fact]
     public async Task WithPropagateDeletions_ADeletionDeletesTheOtherCopy_ButNeverWinsOverAnEdit()
     {
-        Write(Pc("a.pdf"), "pdf a");
-        Write(Tablet("t.pdf"), "tablet t");
-        Write(Pc("c.pdf"), "pdf c");
+        Support.Write(Pc("a.pdf"), "pdf a");
+        Support.Write(Tablet("t.pdf"), "tablet t");
+        Support.Write(Pc("c.pdf"), "pdf c");
         await SyncAsync();
 
         File.Delete(Pc("a.pdf"));
         File.Delete(Tablet("t.pdf"));
         File.Delete(Pc("c.pdf"));
-        Write(Tablet("c.pdf"), "pdf c, edited on the tablet");
+        Support.Write(Tablet("c.pdf"), "pdf c, edited on the tablet");
         Assert.Equal("1 downloaded, 1 deleted on the PC, 1 deleted on the tablet", (await SyncAsync(propagateDeletions: true)).ToString());
         Assert.False(File.Exists(Tablet("a.pdf")));
         Assert.False(File.Exists(Pc("t.pdf")));
@@ -94,8 +88,8 @@ public sealed class SyncEngineTests : IAsyncLifetime
     [Fact]
     public async Task WithoutPropagateDeletions_TheSurvivingCopyComesBack()
     {
-        Write(Pc("a.pdf"), "pdf a");
-        Write(Tablet("t.pdf"), "tablet t");
+        Support.Write(Pc("a.pdf"), "pdf a");
+        Support.Write(Tablet("t.pdf"), "tablet t");
         await SyncAsync();
 
         File.Delete(Pc("a.pdf"));
@@ -108,11 +102,11 @@ public sealed class SyncEngineTests : IAsyncLifetime
     [Fact]
     public async Task AnEditOnBothSides_KeepsBothCopies()
     {
-        Write(Pc("a.pdf"), "pdf a");
+        Support.Write(Pc("a.pdf"), "pdf a");
         await SyncAsync();
 
-        Write(Pc("a.pdf"), "pdf a, edited on the PC");
-        Write(Tablet("a.pdf"), "pdf a, edited on the tablet");
+        Support.Write(Pc("a.pdf"), "pdf a, edited on the PC");
+        Support.Write(Tablet("a.pdf"), "pdf a, edited on the tablet");
         Assert.Equal("1 in conflict", (await SyncAsync()).ToString());
         Assert.Equal("pdf a, edited on the PC", File.ReadAllText(Tablet("a.pdf")));
         var kept = Assert.Single(Directory.GetFiles(Pc(""), "a (tablet copy *).pdf"));
@@ -122,7 +116,7 @@ public sealed class SyncEngineTests : IAsyncLifetime
     [Fact]
     public async Task AMissingLocalFolder_IsAnError_AndTheTabletKeepsItsDocuments()
     {
-        Write(Pc("a.pdf"), "pdf a");
+        Support.Write(Pc("a.pdf"), "pdf a");
         await SyncAsync();
 
         Directory.Delete(Pc(""), recursive: true);
@@ -135,8 +129,8 @@ public sealed class SyncEngineTests : IAsyncLifetime
     [Fact]
     public async Task ANewEngineLoadingTheSavedState_FindsNothingToDo()
     {
-        Write(Pc("a.pdf"), "pdf a");
-        Write(Tablet("t.pdf"), "tablet t");
+        Support.Write(Pc("a.pdf"), "pdf a");
+        Support.Write(Tablet("t.pdf"), "tablet t");
         await SyncAsync();
 
         _engine = NewEngine();
@@ -153,7 +147,7 @@ public sealed class SyncEngineTests : IAsyncLifetime
 
         for (var i = 0; i < 5; i++)
         {
-            Write(Pc($"sub/{i}.pdf"), "pdf");
+            Support.Write(Pc($"sub/{i}.pdf"), "pdf");
             await Task.Delay(50);
         }
         await Task.Delay(1500);
