@@ -36,11 +36,11 @@ public sealed class RmapiInstaller
         }
 
         // True when the target already exists, which decides between install and update wording.
-        var bundledExists = File.Exists(_targetPath);
-        if (bundledExists && FilesIdentical(bundled, _targetPath))
+        var targetExists = File.Exists(_targetPath);
+        if (targetExists && FilesIdentical(bundled, _targetPath))
             return;
 
-        progress(bundledExists ? "Updating reMarkable CLI..." : "Installing reMarkable CLI...");
+        progress(targetExists ? "Updating reMarkable CLI..." : "Installing reMarkable CLI...");
         Directory.CreateDirectory(Path.GetDirectoryName(_targetPath)!);
         File.Copy(bundled, _targetPath, overwrite: true);
         progress("rmapi ready");
@@ -53,10 +53,9 @@ public sealed class RmapiInstaller
         // Differing lengths settle it without hashing either file.
         if (ia.Length != ib.Length) return false;
 
-        using var sha = SHA256.Create();
         using var fa = ia.OpenRead();
         using var fb = ib.OpenRead();
         // Both files are hashed in full; equal hashes mean the copy is skipped.
-        return sha.ComputeHash(fa).SequenceEqual(SHA256.HashData(fb));
+        return SHA256.HashData(fa).SequenceEqual(SHA256.HashData(fb));
     }
 }
