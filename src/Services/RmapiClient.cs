@@ -82,7 +82,7 @@ public sealed class RmapiClient
         {
             // No args: the code goes in on stdin, followed by "exit".
             var input = clean + "\nexit\n";
-            var r = await RunAsync(Array.Empty<string>(), stdin: input, timeout: TimeSpan.FromSeconds(60), ct: ct);
+            await RunAsync(Array.Empty<string>(), stdin: input, timeout: TimeSpan.FromSeconds(60), ct: ct);
 
             // Exit status of the stdin session is not trusted; only a successful listing
             // afterwards proves the new config works.
