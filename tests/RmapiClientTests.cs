@@ -75,6 +75,7 @@ public sealed class RmapiClientTests : IDisposable
 
         var plain = await Rmapi.GetAsync("/Books/Novels/My Notes", Path.Combine(_support.Dir, "get"), withAnnotations: false);
         Assert.Equal("My Notes.pdf", Path.GetFileName(plain));
+        Assert.Equal(plain, await Rmapi.GetAsync("/Books/Novels/My Notes", Path.Combine(_support.Dir, "get"), withAnnotations: false));
         var annotated = await Rmapi.GetAsync("/Books/Novels/My Notes", Path.Combine(_support.Dir, "geta"), withAnnotations: true);
         Assert.Equal("My Notes-annotations.pdf", Path.GetFileName(annotated));
         Assert.Equal("pdf bytes", File.ReadAllText(annotated));

@@ -303,8 +303,8 @@ public sealed class RmapiClient
     public async Task<string> GetAsync(string remotePath, string localDir, bool withAnnotations, CancellationToken ct = default)
     {
         Directory.CreateDirectory(localDir);
-        // Snapshot of names already present; only names absent here count as the download result.
-        var before = new HashSet<string>(Directory.GetFiles(localDir).Select(Path.GetFileName)!);
+        // Snapshot of names already present; only names absent here, or rewritten since, count as the download result.
+        var before = Directory.GetFiles(localDir).ToDictionary(f => Path.GetFileName(f), File.GetLastWriteTimeUtc);
 
         var subCommand = withAnnotations ? "geta" : "get";
         // The CLI saves into its working directory, so localDir is passed as cwd.
@@ -313,8 +313,8 @@ public sealed class RmapiClient
             throw new RmapiException(r.Output, r.Status);
 
         var newFiles = Directory.GetFiles(localDir)
+            .Where(f => !before.TryGetValue(Path.GetFileName(f), out var written) || File.GetLastWriteTimeUtc(f) != written)
             .Select(Path.GetFileName)
-            .Where(n => n is not null && !before.Contains(n))
             .Cast<string>()
             .ToList();
         if (newFiles.Count == 0)
