@@ -413,7 +413,8 @@ public partial class AppViewModel : ObservableObject
     {
         foreach (var p in _pairs) p.Watcher.Dispose();
         _pairs.Clear();
-        foreach (var m in Mappings)
+        // A snapshot: the list may be edited while a pair's state loads (e.g. a row swapped after a root rename).
+        foreach (var m in Mappings.ToList())
         {
             var pair = CreatePair(m);
             // Loading state can inline-delete local files (verify path) — keep the
