@@ -305,9 +305,10 @@ public partial class AppViewModel : ObservableObject
     {
         SaveSettings();
         // fire-and-forget: the row edit persists right away; the pairs are rebuilt
-        // and synced in the background.
+        // and synced in the background, and a failure there is logged.
         if (Phase == Phase.Ready)
-            _ = ApplyMappingsChangedAsync("tablet folder renamed");
+            _ = ApplyMappingsChangedAsync("tablet folder renamed").ContinueWith(t => AppendLog(new LogLine { Level = LogLevel.Error,
+                Message = $"Could not rebuild the folder pairs: {t.Exception!.GetBaseException().Message}" }), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private async Task ApplyMappingsChangedAsync(string reason)
