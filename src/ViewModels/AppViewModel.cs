@@ -491,7 +491,16 @@ public partial class AppViewModel : ObservableObject
             WatchEnabled = s.WatchEnabled;
             PollIntervalMinutes = s.PollIntervalMinutes;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // keep a copy, since the next save writes over the stored pairs
+            try
+            {
+                File.Copy(_settingsFile, _settingsFile + ".unreadable", overwrite: true);
+                AppendLog(new LogLine { Level = LogLevel.Warn, Message = $"Could not read the settings ({ex.Message}); a copy is kept as {_settingsFile}.unreadable" });
+            }
+            catch { }
+        }
     }
 
     private void SaveSettings()
